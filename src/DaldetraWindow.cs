@@ -25,9 +25,9 @@ internal sealed class DaldetraWindow : Form
   private readonly Label loading;
   private readonly Label browserTitle;
   private readonly ToolTip tips = new System.Windows.Forms.ToolTip();
-  private static readonly Color Surface = Color.FromArgb(20, 19, 18);
-  private static readonly Color TitleSurface = Color.FromArgb(25, 23, 21);
-  private static readonly Color Gold = Color.FromArgb(218, 187, 128);
+  internal static readonly Color Surface = Color.FromArgb(20, 19, 18);
+  internal static readonly Color TitleSurface = Color.FromArgb(25, 23, 21);
+  internal static readonly Color Gold = Color.FromArgb(218, 187, 128);
   private string page = "home";
   private bool fullscreen = true;
   private CoreWebView2Environment environment;
