@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,7 +16,9 @@ public sealed class ProgramFixture : IDisposable
 {
     public readonly string AppFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
     public readonly string DataFolder;
+    public readonly string ServiceData;
     public readonly Form Window;
+    private readonly Process service;
     private static Exception failure;
 
     public ProgramFixture()
@@ -26,8 +31,30 @@ public sealed class ProgramFixture : IDisposable
         Directory.CreateDirectory(oldStore);
         foreach (string name in new[] { "CURRENT", "MANIFEST-000001", "000003.log", "000005.ldb", "LOCK", "LOG" })
             File.WriteAllText(Path.Combine(oldStore, name), name);
+        // The stand-in for the Daldetra service, on the service's own name: .ci/run maps
+        // daldetraglobal.example to 127.0.0.1, and Mono trusts the certificate made here.
+        ServiceData = Path.Combine(temp, "service");
+        Directory.CreateDirectory(Path.Combine(ServiceData, "v1"));
+        Directory.CreateDirectory(Path.Combine(ServiceData, "downloads"));
+        string later = DateTime.UtcNow.AddHours(1).ToString("o"), earlier = DateTime.UtcNow.AddDays(-1).ToString("o");
+        File.WriteAllText(Path.Combine(ServiceData, "v1", "updates"), "[" +
+            "{\"id\": \"news\", \"title\": \"New routes\", \"body\": \"Two new routes.\", \"isImportant\": true, \"date\": \"" + later + "\"}," +
+            "{\"id\": \"minor\", \"title\": \"Minor\", \"body\": \"\", \"isImportant\": false, \"date\": \"" + later + "\"}," +
+            "{\"id\": \"old\", \"title\": \"Old\", \"body\": \"\", \"isImportant\": true, \"date\": \"" + earlier + "\"}]");
+        File.WriteAllText(Path.Combine(ServiceData, "downloads", "releases.json"), "{\"windows\": \"1.4.0\"}");
+        string cert = Path.Combine(temp, "cert.pem"), key = Path.Combine(temp, "key.pem");
+        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=daldetraglobal.example " +
+            "-addext subjectAltName=DNS:daldetraglobal.example -keyout \"" + key + "\" -out \"" + cert + "\"");
+        // Where Mono's store trusts an older certificate of the same name, the first call only
+        // removes that one; the second adds this one, or keeps it.
+        Run("cert-sync", "--quiet --user \"" + cert + "\"");
+        Run("cert-sync", "--quiet --user \"" + cert + "\"");
+        string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "service.py");
+        service = Process.Start(new ProcessStartInfo("python3",
+            "\"" + stub + "\" \"" + ServiceData + "\" \"" + cert + "\" \"" + key + "\"") { UseShellExecute = false });
+        Until(() => { using (new TcpClient("127.0.0.1", 443)) return ""; });
         Start(false);
-        Window = Until(() => Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null);
+        Window = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "DaldetraWindow"));
         Until(() => Request("GET /assets/brochures/en.pdf").Length > 0 ? "" : null);
     }
 
@@ -55,9 +82,28 @@ public sealed class ProgramFixture : IDisposable
                 if (value != null) return value;
             }
             catch (SocketException) { }
+            catch (InvalidOperationException) { }
             Thread.Sleep(200);
         }
         throw new TimeoutException();
+    }
+
+    private static void Run(string program, string arguments)
+    {
+        using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }))
+        {
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidOperationException(program + " failed.");
+        }
+    }
+
+    // Reads a value of desktop-preferences.json as it is on disk.
+    public string Preference(string name)
+    {
+        string text = File.ReadAllText(Path.Combine(DataFolder, "desktop-preferences.json"));
+        object value;
+        new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text).TryGetValue(name, out value);
+        return value == null ? null : value.ToString();
     }
 
     public T OnWindow<T>(Func<T> action)
@@ -90,7 +136,7 @@ public sealed class ProgramFixture : IDisposable
 
     public void Dispose()
     {
-        // The tray's Exit item.
+        service.Kill();
         OnWindow(() => { Application.ExitThread(); return ""; });
     }
 }

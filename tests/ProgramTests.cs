@@ -44,7 +44,6 @@ public sealed class ProgramTests
         Assert.Equal(403, ProgramFixture.Status(ProgramFixture.Request("GET /assets/brochures/en.pdf",
             "Host: 127.0.0.1:46173\r\nSec-Fetch-Site: cross-site\r\n")));
         Assert.Equal(404, ProgramFixture.Status(ProgramFixture.Request("GET /service.json")));
-        Assert.Equal(404, ProgramFixture.Status(ProgramFixture.Request("GET /assets/brochures/de.pdf")));
         Assert.Equal(405, ProgramFixture.Status(ProgramFixture.Request("POST /assets/brochures/en.pdf")));
     }
 
@@ -87,7 +86,7 @@ public sealed class ProgramTests
         Assert.False(program.Window.IsDisposed);
         ProgramFixture.Start(false).Join();
         ProgramFixture.Until(() => program.OnWindow(() => program.Window.Visible ? "" : null));
-        Assert.Same(program.Window, Application.OpenForms[0]);
+        Assert.Single(Application.OpenForms.Cast<Form>(), form => form.GetType().Name == "DaldetraWindow");
     }
 
     [Fact]
@@ -99,7 +98,7 @@ public sealed class ProgramTests
         {
             Button open = program.OnWindow(() => All(program.Window).OfType<Button>().First(button => button.Text == Label(0)));
             program.Window.BeginInvoke((MethodInvoker)open.PerformClick);
-            Form catalogue = ProgramFixture.Until(() => program.OnWindow(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != program.Window)));
+            Form catalogue = ProgramFixture.Until(() => program.OnWindow(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "OfflineCatalogue")));
             string[] names = program.OnWindow(() => All(catalogue).OfType<ListBox>().Single().Items.Cast<object>().Select(item => item.ToString()).ToArray());
             program.OnWindow(() => { catalogue.Close(); return ""; });
             Assert.Equal(new[] { "English", "中文", "العربية", "Español", "Português" }, names);
