@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Web.Script.Serialization;
 using Xunit;
 
 [Collection("program")]
@@ -19,7 +17,7 @@ public sealed class PreferencesTests
     {
         string answer = ProgramFixture.Request("GET /desktop/preferences");
         Assert.Equal(200, ProgramFixture.Status(answer));
-        var preferences = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ProgramFixture.Body(answer));
+        var preferences = ProgramFixture.Json(ProgramFixture.Body(answer));
         Assert.Equal(true, preferences["notifications"]);
         string token = "X-Daldetra-Local: " + preferences["integration"] + "\r\n";
         string file = Path.Combine(program.DataFolder, "desktop-preferences.json");

@@ -14,7 +14,7 @@ using Xunit;
 // TIME_WAIT for a minute after it answers, so a second start in the same run could not bind it.
 public sealed class ProgramFixture : IDisposable
 {
-    public readonly string AppFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
+    public static readonly string AppFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
     public readonly string DataFolder;
     public readonly string ServiceData;
     public readonly Form Window;
@@ -62,7 +62,7 @@ public sealed class ProgramFixture : IDisposable
     {
         var thread = new Thread(() =>
         {
-            try { TelnoDex.Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app"), background); }
+            try { TelnoDex.Run(AppFolder, background); }
             catch (Exception error) { failure = error; }
         });
         thread.SetApartmentState(ApartmentState.STA);
@@ -97,12 +97,16 @@ public sealed class ProgramFixture : IDisposable
         }
     }
 
+    public static Dictionary<string, object> Json(string text)
+    {
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
+    }
+
     // Reads a value of desktop-preferences.json as it is on disk.
     public string Preference(string name)
     {
-        string text = File.ReadAllText(Path.Combine(DataFolder, "desktop-preferences.json"));
         object value;
-        new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text).TryGetValue(name, out value);
+        Json(File.ReadAllText(Path.Combine(DataFolder, "desktop-preferences.json"))).TryGetValue(name, out value);
         return value == null ? null : value.ToString();
     }
 

@@ -91,7 +91,7 @@ public sealed class ProgramTests
     [Fact]
     public void CatalogueListsTheBrochuresPresent()
     {
-        string french = Path.Combine(program.AppFolder, "assets", "brochures", "fr.pdf");
+        string french = Path.Combine(ProgramFixture.AppFolder, "assets", "brochures", "fr.pdf");
         File.Move(french, french + ".away");
         try
         {

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Web.Script.Serialization;
 using Xunit;
 
 [Collection("program")]
@@ -16,8 +14,7 @@ public sealed class ServiceTests
     [Fact]
     public void RelayPassesThePagesCallsToTheService()
     {
-        var preferences = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
-            ProgramFixture.Body(ProgramFixture.Request("GET /desktop/preferences")));
+        var preferences = ProgramFixture.Json(ProgramFixture.Body(ProgramFixture.Request("GET /desktop/preferences")));
         string page = "Host: 127.0.0.1:46173\r\nX-Daldetra-Local: " + preferences["integration"] + "\r\n";
         string updates = ProgramFixture.Request("GET /api/v1/updates", page);
         Assert.Equal(200, ProgramFixture.Status(updates));
@@ -37,7 +34,7 @@ public sealed class ServiceTests
     }
 
     [Fact]
-    public void NewerReleaseIsAnnouncedOnce()
+    public void NewerReleaseIsRecordedAsSeen()
     {
         ProgramFixture.Until(() => program.Preference("releaseSeen") == "1.4.0" ? "" : null);
     }
