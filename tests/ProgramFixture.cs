@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -11,7 +12,7 @@ using System.Windows.Forms;
 using Xunit;
 
 // Starts the program once for the whole run, as Main does: Linux holds the local site's port in
-// TIME_WAIT for a minute after it answers, so a second start in the same run could not bind it.
+// TIME_WAIT for a minute after it answers, so a second start within that minute could not bind it.
 public sealed class ProgramFixture : IDisposable
 {
     public static readonly string AppFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
@@ -53,6 +54,13 @@ public sealed class ProgramFixture : IDisposable
         service = Process.Start(new ProcessStartInfo("python3",
             "\"" + stub + "\" \"" + ServiceData + "\" \"" + cert + "\" \"" + key + "\"") { UseShellExecute = false });
         Until(() => { using (new TcpClient("127.0.0.1", 443)) return ""; });
+        // A run just before this one leaves the local site's port in TIME_WAIT for about a minute.
+        for (int i = 0; ; i++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 46173) { ExclusiveAddressUse = true };
+            try { probe.Start(); probe.Stop(); break; }
+            catch (SocketException) { if (i == 600) throw; Thread.Sleep(200); }
+        }
         Start(false);
         Window = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "DaldetraWindow"));
         Until(() => Request("GET /assets/brochures/en.pdf").Length > 0 ? "" : null);
