@@ -55,12 +55,13 @@ public sealed class ProgramFixture : IDisposable
             "\"" + stub + "\" \"" + ServiceData + "\" \"" + cert + "\" \"" + key + "\"") { UseShellExecute = false });
         Until(() => { using (new TcpClient("127.0.0.1", 443)) return ""; });
         // A run just before this one leaves the local site's port in TIME_WAIT for about a minute.
-        for (int i = 0; ; i++)
+        Until(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 46173) { ExclusiveAddressUse = true };
-            try { probe.Start(); probe.Stop(); break; }
-            catch (SocketException) { if (i == 600) throw; Thread.Sleep(200); }
-        }
+            probe.Start();
+            probe.Stop();
+            return "";
+        }, 600);
         Start(false);
         Window = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "DaldetraWindow"));
         Until(() => Request("GET /assets/brochures/en.pdf").Length > 0 ? "" : null);
@@ -79,9 +80,9 @@ public sealed class ProgramFixture : IDisposable
         return thread;
     }
 
-    public static T Until<T>(Func<T> probe) where T : class
+    public static T Until<T>(Func<T> probe, int tries = 100) where T : class
     {
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < tries; i++)
         {
             if (failure != null) throw new InvalidOperationException("The program stopped.", failure);
             try
