@@ -54,15 +54,11 @@ internal sealed class DaldetraWindow : Form
     ushort machine, native;
     try
     {
-      // IsWow64Process2 reports 0 for the process machine when the process is not emulated, and
-      // the native machine is used instead. The machine codes are the standard PE image values for
-      // ARM64, x64 and x86.
+      // IsWow64Process2 reports 0 for the process machine when the process is not a WOW64 process,
+      // which includes an x64 process emulated on ARM64, so GetSystemInfo below answers instead. The
+      // machine codes are the standard PE image values for ARM64, x64 and x86.
       if (IsWow64Process2(Process.GetCurrentProcess().Handle, out machine, out native))
       {
-        if (machine == 0)
-        {
-          machine = native;
-        }
         if (machine == 0xaa64)
         {
           return "arm64";
