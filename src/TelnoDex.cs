@@ -39,7 +39,7 @@ public sealed class TelnoDex : ApplicationContext
     private readonly System.Windows.Forms.Timer timer;
     private readonly Control ui;
     private Dictionary<string, object> settings;
-    private HttpWebRequest stream;
+    private HttpWebRequest announcementRequest;
     private int revision;
     private bool releaseBalloon;
     private volatile bool stopping;
@@ -562,7 +562,7 @@ public sealed class TelnoDex : ApplicationContext
                 // Bumping the revision invalidates every in-flight fetch and queued balloon.
                 // Aborting the current request ends its wait at once.
                 revision++;
-                if (stream != null) stream.Abort();
+                if (announcementRequest != null) announcementRequest.Abort();
             }
         }
     }
@@ -650,7 +650,7 @@ public sealed class TelnoDex : ApplicationContext
             if (version != revision || stopping) return;
             // The request is published under the lock so UpdateSettings and shutdown can abort it.
             // The revision check prevents registering a request that is already stale.
-            stream = request;
+            announcementRequest = request;
         }
         try
         {
@@ -675,7 +675,7 @@ public sealed class TelnoDex : ApplicationContext
         finally
         {
             // The field is cleared only if it still holds this request.
-            lock (settingsLock) if (stream == request) stream = null;
+            lock (settingsLock) if (announcementRequest == request) announcementRequest = null;
         }
     }
 
@@ -723,7 +723,7 @@ public sealed class TelnoDex : ApplicationContext
         // Setting stopping first makes Accept treat the SocketException from server.Stop as
         // shutdown. It also makes the background loops stop.
         stopping = true;
-        lock (settingsLock) if (stream != null) stream.Abort();
+        lock (settingsLock) if (announcementRequest != null) announcementRequest.Abort();
         if (window != null) window.ShutDown();
         server.Stop();
         timer.Stop();
