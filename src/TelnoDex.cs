@@ -571,16 +571,16 @@ public sealed class TelnoDex : ApplicationContext
     {
         while (!stopping)
         {
-            bool enabled; int version;
+            bool enabled; int revisionAtRequest;
             lock (settingsLock)
             {
                 enabled = Enabled(settings);
-                version = revision;
+                revisionAtRequest = revision;
             }
             if (enabled)
             {
                 // The release check runs even when the announcement fetch throws.
-                try { try { ReadAnnouncements(version); } finally { ReadRelease(version); } }
+                try { try { ReadAnnouncements(revisionAtRequest); } finally { ReadRelease(revisionAtRequest); } }
                 catch (WebException) { }
                 catch (IOException) { }
                 catch (ArgumentException) { }
@@ -590,7 +590,7 @@ public sealed class TelnoDex : ApplicationContext
             // off. A revision change cuts the wait short.
             for (int i = 0; i < (enabled ? 40 : 1) && !stopping; i++)
             {
-                lock (settingsLock) { if (version != revision) break; }
+                lock (settingsLock) { if (revisionAtRequest != revision) break; }
                 Thread.Sleep(1000);
             }
         }
@@ -637,7 +637,7 @@ public sealed class TelnoDex : ApplicationContext
         }
     }
 
-    private void ReadAnnouncements(int version)
+    private void ReadAnnouncements(int revisionAtRequest)
     {
         var request = (HttpWebRequest)WebRequest.Create(new Uri(service, "/v1/updates"));
         request.AllowAutoRedirect = false;
@@ -647,7 +647,7 @@ public sealed class TelnoDex : ApplicationContext
         request.Accept = "application/json";
         lock (settingsLock)
         {
-            if (version != revision || stopping) return;
+            if (revisionAtRequest != revision || stopping) return;
             // The request is published under the lock so UpdateSettings and shutdown can abort it.
             // The revision check prevents registering a request that is already stale.
             announcementRequest = request;
@@ -669,7 +669,7 @@ public sealed class TelnoDex : ApplicationContext
                 }
                 var rows = new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(body.ToString());
                 // Rows are handled from last to first.
-                if (rows != null) for (int i = rows.Length - 1; i >= 0; i--) ShowUpdate(rows[i], version);
+                if (rows != null) for (int i = rows.Length - 1; i >= 0; i--) ShowUpdate(rows[i], revisionAtRequest);
             }
         }
         finally
@@ -679,7 +679,7 @@ public sealed class TelnoDex : ApplicationContext
         }
     }
 
-    private void ShowUpdate(Dictionary<string, object> row, int version)
+    private void ShowUpdate(Dictionary<string, object> row, int revisionAtRequest)
     {
         if (row == null) return;
         string id = Value(row, "id"), title = Value(row, "title"), body = Value(row, "body");
@@ -694,7 +694,7 @@ public sealed class TelnoDex : ApplicationContext
         {
             // Announcements dated before "since" are skipped. Seen ids are stored comma-joined and
             // marked as seen before the balloon is queued.
-            if (revision != version || stopping ||
+            if (revision != revisionAtRequest || stopping ||
                 !DateTimeOffset.TryParse(Value(settings, "since"), out since) || created < since) return;
             var seen = new List<string>(Value(settings, "seen").Split(
                 new[] {','}, StringSplitOptions.RemoveEmptyEntries));
@@ -704,7 +704,7 @@ public sealed class TelnoDex : ApplicationContext
             SaveSettings();
             if (!stopping) ui.BeginInvoke((MethodInvoker)(() => {
                 lock (settingsLock) {
-                    if (version == revision && !stopping) {
+                    if (revisionAtRequest == revision && !stopping) {
                         releaseBalloon = false;
                         // The title is limited to 63 chars and the body to 230. An empty body gets
                         // a fallback line.
