@@ -608,10 +608,10 @@ public sealed class TelnoDex : ApplicationContext
         {
             // One extra slot detects bodies over 4096 chars. A full buffer means too large, and
             // the body is ignored.
-            var bytes = new char[4097];
-            int length = reader.ReadBlock(bytes, 0, bytes.Length);
-            if (length == bytes.Length) return;
-            var release = Deserialize(new string(bytes, 0, length));
+            var buffer = new char[4097];
+            int length = reader.ReadBlock(buffer, 0, buffer.Length);
+            if (length == buffer.Length) return;
+            var release = Deserialize(new string(buffer, 0, length));
             Version available;
             if (release == null || !Version.TryParse(Value(release, "windows"), out available) ||
                 available.CompareTo(InstalledVersion) <= 0) return;
