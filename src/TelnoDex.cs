@@ -236,13 +236,13 @@ public sealed class TelnoDex : ApplicationContext
                             });
                         return;
                     }
-                    string mutation, origin, length;
+                    string localToken, origin, length;
                     int size;
                     // Changing preferences needs POST, the token, an Origin equal to the local
                     // site without its trailing slash, and a declared body of 1 to 4096 bytes.
                     if (method != "POST" ||
-                        !headers.TryGetValue("X-Daldetra-Local", out mutation) ||
-                        mutation != token ||
+                        !headers.TryGetValue("X-Daldetra-Local", out localToken) ||
+                        localToken != token ||
                         !headers.TryGetValue("Origin", out origin) ||
                         origin != Website.TrimEnd('/') ||
                         !headers.TryGetValue("Content-Length", out length) ||
@@ -303,9 +303,9 @@ public sealed class TelnoDex : ApplicationContext
     private void ForwardService(
         Stream local, string method, string target, Dictionary<string, string> headers)
     {
-        string mutation, origin;
+        string localToken, origin;
         // The token is mandatory. Origin is optional, but if it is sent it must be the local site.
-        if (!headers.TryGetValue("X-Daldetra-Local", out mutation) || mutation != token ||
+        if (!headers.TryGetValue("X-Daldetra-Local", out localToken) || localToken != token ||
             (headers.TryGetValue("Origin", out origin) && origin != Website.TrimEnd('/')))
         {
             RespondJson(local, 403, new { message = "This request must originate inside the Daldetra app." });
