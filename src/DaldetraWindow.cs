@@ -170,9 +170,8 @@ internal sealed class DaldetraWindow : Form
     webHost.Resize += delegate { ResizeViews(); };
     content.Controls.Add(webHost, 0, 2);
     Controls.Add(content);
-    Rectangle area = Screen.PrimaryScreen.Bounds;
     restoreBounds = CenteredWindow(Screen.PrimaryScreen.WorkingArea);
-    Bounds = area;
+    Bounds = Screen.PrimaryScreen.Bounds;
     LocationChanged += delegate
     {
       if (mainView != null)

@@ -88,8 +88,7 @@ public sealed class TelnoDex : ApplicationContext
 
     private TelnoDex(string assets)
     {
-        string assetRoot = Path.GetFullPath(assets).TrimEnd(Path.DirectorySeparatorChar);
-        root = assetRoot + Path.DirectorySeparatorChar;
+        root = Path.GetFullPath(assets).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         appData = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "Daldetra Global");
         Directory.CreateDirectory(appData);
