@@ -264,7 +264,7 @@ internal sealed class DaldetraWindow : Form
     const int client = 1;
     // Only plain client-area hits in a normal, non-fullscreen window are rewritten, so caption
     // buttons and the fullscreen state keep their default behavior.
-    if (message.Msg != hitTest || fullscreen || WindowState != FormWindowState.Normal || message.Result != new IntPtr(1))
+    if (message.Msg != hitTest || fullscreen || WindowState != FormWindowState.Normal || message.Result != new IntPtr(client))
     {
       return;
     }
