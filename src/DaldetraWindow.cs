@@ -531,9 +531,9 @@ internal sealed class DaldetraWindow : Form
     else { engine.HistoryChanged += delegate { browserBack.Enabled = engine.CanGoBack; }; }
     controller.AcceleratorKeyPressed += delegate(object sender, CoreWebView2AcceleratorKeyPressedEventArgs e)
     {
-      // 0x7a is the F11 virtual key. The browser consumes keys before the form sees them, so F11
-      // is handled here, and key repeats are ignored so holding the key toggles only once.
-      if (e.KeyEventKind != CoreWebView2KeyEventKind.KeyDown || e.VirtualKey != 0x7a) { return; }
+      // The browser consumes keys before the form sees them, so F11 is handled here, and key
+      // repeats are ignored so holding the key toggles only once.
+      if (e.KeyEventKind != CoreWebView2KeyEventKind.KeyDown || e.VirtualKey != (uint)Keys.F11) { return; }
       e.Handled = true;
       if (e.PhysicalKeyStatus.WasKeyDown == 0) { BeginInvoke((MethodInvoker)ToggleFullscreen); }
     };
