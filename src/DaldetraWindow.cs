@@ -419,14 +419,14 @@ internal sealed class DaldetraWindow : Form
     if (exiting || (mainView != failed && previewView != failed)) { return; }
     // Bumping the counter cancels any preview still being created against the failed environment.
     navigation++;
-    CoreWebView2Controller main = mainView;
-    CoreWebView2Controller preview = previewView;
+    CoreWebView2Controller oldMain = mainView;
+    CoreWebView2Controller oldPreview = previewView;
     // The fields are cleared before closing so that InitializeView can build a fresh environment
     // on retry.
     mainView = previewView = null;
     environment = null;
-    CloseController(main);
-    CloseController(preview);
+    CloseController(oldMain);
+    CloseController(oldPreview);
     ClosePreview();
     ShowStartupError("embedded browser", new InvalidOperationException("Browser process exited."));
   }
