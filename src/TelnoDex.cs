@@ -95,8 +95,8 @@ public sealed class TelnoDex : ApplicationContext
         ServicePointManager.DefaultConnectionLimit = 12;
         settingsPath = Path.Combine(appData, "desktop-preferences.json");
         settings = LoadSettings();
-        var service = Deserialize(File.ReadAllText(Path.Combine(root, "service.json")));
-        this.service = new Uri(Value(service, "apiBaseUrl"));
+        var serviceFile = Deserialize(File.ReadAllText(Path.Combine(root, "service.json")));
+        this.service = new Uri(Value(serviceFile, "apiBaseUrl"));
         // The service base must be a bare HTTPS origin with no path, credentials, port, query or
         // fragment, because relayed targets are resolved against it and then compared by
         // authority.
